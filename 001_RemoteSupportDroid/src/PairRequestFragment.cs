@@ -1,0 +1,241 @@
+using Android.Content;
+using Android.Widget;
+using SiteLinkPCL;
+using System;
+
+namespace RemoteSupport.Droid
+{
+    /// <summary>
+    /// List of pending pairing requests. Picking one row shows the approve/reject bar, which acts
+    /// on the checked position.
+    /// </summary>
+    public class PairRequestFragment : Android.Support.V4.App.ListFragment
+    {
+        private PairRequestsAdapter PairReqAdapter;
+        private LinearLayout BottomButtons;
+        
+        /// <summary>
+        /// The checked position indexes the activity's PairRequests directly. This relies on the
+        /// adapter rows keeping the same order as that list.
+        /// </summary>
+        public void ApproveRequest(bool approved)
+        {
+            if (PairReqAdapter != null)
+            {
+                int index = ListView.CheckedItemPosition;
+                if (index >= 0)
+                {
+                    var tmpActivity = (MainActivity)Activity;
+                    try
+                    {
+                        // The check is cleared first, so the position is not left pointing at a
+                        // row that is about to be removed.
+                        ListView.SetItemChecked(index, false);
+                        SiteLinkPCL.PairRequest pairRequest = tmpActivity.PairRequests[index];
+                        ((MainActivity)Activity).ApprovePairingRequest(pairRequest.UUID, approved);
+                        ((MainActivity)Activity).PairRequests.RemoveAt(index);
+                        PairReqAdapter.UpdateData();
+                        BottomButtons.Visibility = Android.Views.ViewStates.Gone;
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+        }
+
+        public override void OnCreate(Android.OS.Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+        }
+
+        public override void OnDestroy()
+        {
+            base.OnDestroy();
+        }
+
+        public override Android.Views.View OnCreateView(Android.Views.LayoutInflater inflater, Android.Views.ViewGroup container, Android.OS.Bundle savedInstanceState)
+        {
+            var view = inflater.Inflate(Resource.Layout.fragment_list3, container, false);
+            ImageButton columnsEdit = view.FindViewById<ImageButton>(Resource.Id.top_selection_3);
+            columnsEdit.SetImageResource(Resource.Drawable.check);
+            columnsEdit.Click += delegate {
+                PairRequestMetaData dummyMeta = new PairRequestMetaData(new SiteLinkPCL.PairRequest(), ((MainActivity)Activity).DeskCache);
+                ((MainActivity)Activity).LaunchColumnsOrganizer(PairReqAdapter.ColumnPrefs, dummyMeta, MainActivity.PREFS_PAIR_RESULT_CODE);
+            };
+            ImageButton reloadR = view.FindViewById<ImageButton>(Resource.Id.top_selection_4);
+            reloadR.SetImageResource(Resource.Drawable.reload);
+            reloadR.Click += delegate {
+                // A reload can reorder or drop rows, so any old selection would point at the wrong
+                // request. The choice and the bar are cleared together.
+                ListView.ClearChoices();
+                this.BottomButtons.Visibility = Android.Views.ViewStates.Gone;
+                ((MainActivity)Activity).RefreshPairRequests();
+            };
+            BottomButtons = view.FindViewById<LinearLayout>(Resource.Id.bottom_selection);
+            ImageButton activate = view.FindViewById<ImageButton>(Resource.Id.support_details_config);
+            activate.SetImageResource(Resource.Drawable.ok);
+            activate.Click += delegate {
+                ApproveRequest(true);
+            };
+            ImageButton replay = view.FindViewById<ImageButton>(Resource.Id.support_details_replay);
+            // This layout's third button is not used on this screen. Invisible keeps the ok/not-ok
+            // buttons in their positions.
+            replay.Visibility = Android.Views.ViewStates.Invisible;
+            ImageButton deactivate = view.FindViewById<ImageButton>(Resource.Id.support_details_connect);
+            deactivate.SetImageResource(Resource.Drawable.not_ok);
+            deactivate.Click += delegate {
+                ApproveRequest(false);
+            };
+            return view;
+        }
+
+        public override void OnResume()
+        {
+            base.OnResume();
+            // After the fragment resumes, the bar matches any checked row the ListView kept.
+            if (ListView.CheckedItemPosition >= 0)
+            {
+                this.BottomButtons.Visibility = Android.Views.ViewStates.Visible;
+            }
+            else
+            {
+                this.BottomButtons.Visibility = Android.Views.ViewStates.Gone;
+            }
+        }
+
+        public override void OnActivityCreated(Android.OS.Bundle savedInstanceState)
+        {
+            base.OnActivityCreated(savedInstanceState);
+            // Single choice mode is what makes CheckedItemPosition valid for ApproveRequest.
+            ListView.ChoiceMode = Android.Widget.ChoiceMode.Single;
+            PairReqAdapter = new PairRequestsAdapter((MainActivity)Activity);
+            ListAdapter = PairReqAdapter;
+            PairReqAdapter.UpdateData();
+        }
+
+        public override void OnListItemClick(ListView l, Android.Views.View v, int position, long id)
+        {
+            this.BottomButtons.Visibility = Android.Views.ViewStates.Visible;
+        }
+
+        public static PairRequestFragment NewInstance()
+        {
+            var result = new PairRequestFragment();
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// Three-column pairing request rows. Each column shows the meta field that ColumnPrefs maps to
+    /// that column.
+    /// </summary>
+    public class PairRequestsAdapter : BaseAdapter
+    {
+        public MetaPref ColumnPrefs;
+        private System.Collections.Generic.IList<MetaDataBase> MetaList;
+        private MainActivity _activity;
+
+        public PairRequestsAdapter(MainActivity activity)
+        {
+            _activity = activity;
+            _activity.UpdatePairRequestHandler(new MainActivity.PairRequestsHandler(PairRequestsUpdated));
+            ColumnPrefs = _activity.ColumnPrefsForPair();
+        }
+
+        private void PairRequestsUpdated()
+        {
+            ColumnPrefs = _activity.ColumnPrefsForPair();
+            UpdateData();
+        }
+
+        public void UpdateData()
+        {
+            MetaList = PairRequestMetaData.ConvertPairRequestListToMetaList(_activity.PairRequests, _activity.DeskCache);
+            NotifyDataSetChanged();
+        }
+
+        /// <summary>
+        /// A null Data shows as empty. A date field holds Unix milliseconds as text, and
+        /// non-numeric text makes Int64.Parse throw.
+        /// </summary>
+        private string MetaDataForRowAndField(int row, int field)
+        {
+            MetaData result = MetaList[row].GetMeta(field);
+            if (result.Data != null)
+            {
+                if (result.IsDate)
+                {
+                    DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds(Int64.Parse(result.Data));
+                    String value = dt.ToLocalTime().DateTime.ToString("g");
+                    return value;
+                }
+                else
+                {
+                    return result.Data;
+                }
+            }
+            else
+            {
+                return "";
+            }
+        }
+
+        public override int Count
+        {
+            get
+            {
+                return MetaList == null ? 0 : MetaList.Count;
+            }
+        }
+
+        public override Java.Lang.Object GetItem(int position)
+        {
+            return null;
+        }
+
+        public override long GetItemId(int position)
+        {
+            return position;
+        }
+
+        public override Android.Views.View GetView (int position, Android.Views.View convertView, Android.Views.ViewGroup parent)
+        {
+            var holder = default (ViewHolder);
+            Android.Views.View view = convertView;
+            // The holder is taken from the recycled row's Tag, so the view lookups run only once
+            // per inflated row.
+            if (view != null)
+                holder = view.Tag as ViewHolder;
+
+            if (holder == null)
+            {
+                holder = new ViewHolder();
+                view = ((Android.App.Activity)this._activity).LayoutInflater.Inflate(Resource.Layout.row_startended_lastsession, parent, false);
+                holder.Left = view.FindViewById<TextView> (Resource.Id.row_connected_lastsupport_c01);
+                holder.Middle = view.FindViewById<TextView> (Resource.Id.row_connected_lastsupport_c02);
+                holder.Right = view.FindViewById<TextView> (Resource.Id.row_connected_lastsupport_c03);
+                view.Tag = holder;
+            }
+            int index;
+
+            ColumnPrefs.GetColumnMetaIndex(0, out index);
+            holder.Left.Text = MetaDataForRowAndField(position, index);
+            ColumnPrefs.GetColumnMetaIndex(1, out index);
+            holder.Middle.Text = MetaDataForRowAndField(position, index);
+            ColumnPrefs.GetColumnMetaIndex(2, out index);
+            holder.Right.Text = MetaDataForRowAndField(position, index);
+            return view;
+        }
+
+        /// <summary>
+        /// This derives from Java.Lang.Object so that it can be stored in View.Tag.
+        /// </summary>
+        private class ViewHolder : Java.Lang.Object
+        {
+            public TextView Left { get; set; }
+            public TextView Middle { get; set; }
+            public TextView Right { get; set; }
+        }
+    }
+}

@@ -1,0 +1,180 @@
+using Android.Content;
+using Android.Widget;
+using SiteLinkPCL;
+using System;
+
+namespace RemoteSupport.Droid
+{
+    /// <summary>
+    /// List of support requests; the rows come from the activity's SupportRequests list, and the
+    /// columns come from the device column preferences.
+    /// </summary>
+    public class SupportRequestFragment : Android.Support.V4.App.ListFragment
+    {
+        private SupportRequestsAdapter SupReqAdapter;
+
+        public override void OnCreate(Android.OS.Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+        }
+
+        public override void OnDestroy()
+        {
+            base.OnDestroy();
+        }
+
+        public override Android.Views.View OnCreateView(Android.Views.LayoutInflater inflater, Android.Views.ViewGroup container, Android.OS.Bundle savedInstanceState)
+        {
+            var view = inflater.Inflate(Resource.Layout.fragment_list, container, false);
+            ImageButton columnsEdit = view.FindViewById<ImageButton>(Resource.Id.top_selection_3);
+            columnsEdit.SetImageResource(Resource.Drawable.check);
+            columnsEdit.Click += delegate {
+                // A row built from an empty request gives the columns organizer the available
+                // fields without needing a real request.
+                SupportRequestMetaData dummyMeta = new SupportRequestMetaData(new SupportRequestValue(), ((MainActivity)Activity).DeskCache);
+                ((MainActivity)Activity).LaunchColumnsOrganizer(SupReqAdapter.ColumnPrefs, dummyMeta, MainActivity.PREFS_SUPPORT_RESULT_CODE);
+            };
+            ImageButton reloadR = view.FindViewById<ImageButton>(Resource.Id.top_selection_4);
+            reloadR.SetImageResource(Resource.Drawable.reload);
+            reloadR.Click += delegate {
+                // The adapter rebuilds from the cached list before the refresh is asked for, so
+                // the rows stay as they were until the refresh handler fires.
+                SupReqAdapter.UpdateData();
+                ((MainActivity)Activity).RefreshSupportRequests();
+            };
+            return view;
+        }
+
+        public override void OnActivityCreated(Android.OS.Bundle savedInstanceState)
+        {
+            base.OnActivityCreated(savedInstanceState);
+            // The adapter casts Activity and registers with it, so it cannot be built before the
+            // fragment is attached. That is why it is created here and not in OnCreate.
+            SupReqAdapter = new SupportRequestsAdapter((MainActivity)Activity);
+            ListAdapter = SupReqAdapter;
+            // Count stays 0 until this fills MetaList. The list is empty rather than failing
+            // before the first update.
+            SupReqAdapter.UpdateData();
+        }
+
+        public override void OnListItemClick(ListView l, Android.Views.View v, int position, long id)
+        {
+            ((MainActivity)Activity).AdvanceToSupportRequestDetails(position);
+        }
+
+        public static SupportRequestFragment NewInstance()
+        {
+            var result = new SupportRequestFragment();
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// Adapts MetaDataBase rows to three text columns plus a connected icon. Each column shows the
+    /// meta field that ColumnPrefs maps to that column.
+    /// </summary>
+    public class SupportRequestsAdapter : BaseAdapter
+    {
+        public MetaPref ColumnPrefs;
+        private System.Collections.Generic.IList<MetaDataBase> MetaList;
+        private MainActivity _activity;
+
+        public SupportRequestsAdapter(MainActivity activity)
+        {
+            _activity = activity;
+            // The activity calls this handler when the requests change. Column preferences are
+            // re-read at that point, because the organizer may have changed them.
+            _activity.UpdateSupportRequestHandler(new MainActivity.SupportRequestsHandler(SupportRequestsUpdated));
+            ColumnPrefs = _activity.ColumnPrefsForDevice();
+        }
+
+        private void SupportRequestsUpdated()
+        {
+            ColumnPrefs = _activity.ColumnPrefsForDevice();
+            UpdateData();
+        }
+
+        public void UpdateData()
+        {
+            MetaList = SupportRequestMetaData.ConvertSupportRequestListToMetaList(_activity.SupportRequests, _activity.DeskCache);
+            NotifyDataSetChanged();
+        }
+
+        /// <summary>
+        /// A null Data shows as an empty cell. A date field holds Unix milliseconds as text, so 0
+        /// shows as 1970-01-01 in local time. Non-numeric text makes Int64.Parse throw.
+        /// </summary>
+        private string MetaDataForRowAndField(int row, int field)
+        {
+            MetaData result = MetaList[row].GetMeta(field);
+            if (result.Data != null)
+            {
+                if (result.IsDate)
+                {
+                    DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds(Int64.Parse(result.Data));
+                    String value = dt.ToLocalTime().DateTime.ToString("g");
+                    return value;
+                }
+                else
+                {
+                    return result.Data;
+                }
+            }
+            else
+            {
+                return "";
+            }
+        }
+
+        public override int Count
+        {
+            get
+            {
+                return MetaList == null ? 0 : MetaList.Count;
+            }
+        }
+
+        public override Java.Lang.Object GetItem(int position)
+        {
+            return null;
+        }
+
+        public override long GetItemId(int position)
+        {
+            // Rows have no stable identity, so the position serves as the id.
+            return position;
+        }
+
+        public override Android.Views.View GetView(int position, Android.Views.View convertView, Android.Views.ViewGroup parent)
+        {
+            // The recycled row is reused without a holder, so each bind looks up the three text
+            // views again.
+            var view = convertView ?? ((Android.App.Activity)_activity).LayoutInflater.Inflate(Resource.Layout.row_connected_lastsupport, parent, false);
+            var txt1 = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c01);
+            var txt2 = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c02);
+            var txt3 = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c03);
+
+            int index;
+            ColumnPrefs.GetColumnMetaIndex(0, out index);
+            txt1.Text = MetaDataForRowAndField(position, index);
+            ColumnPrefs.GetColumnMetaIndex(1, out index);
+            txt2.Text = MetaDataForRowAndField(position, index);
+            ColumnPrefs.GetColumnMetaIndex(2, out index);
+            txt3.Text = MetaDataForRowAndField(position, index);
+
+            var imageView = view.FindViewById<ImageView>(Resource.Id.row_connected_lastsupport_connected);
+            // The cast assumes every row came from ConvertSupportRequestListToMetaList. Any other
+            // MetaDataBase type makes it throw.
+            SupportRequestMetaData theMeta = (SupportRequestMetaData)MetaList[position];
+            if (theMeta.IsConnected())
+            {
+                imageView.SetImageResource(Resource.Drawable.remote_connected);
+            }
+            else
+            {
+                imageView.SetImageResource(Resource.Drawable.disconnected);
+            }
+            return view;
+        }
+    }
+}

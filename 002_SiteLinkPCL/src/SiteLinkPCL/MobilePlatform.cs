@@ -1,0 +1,11 @@
+namespace SiteLinkPCL
+{
+    /// <summary>
+    /// Platforms the client code distinguishes.
+    /// </summary>
+    public enum MobilePlatform
+    {
+		Android,
+        IOS,
+    }
+}
