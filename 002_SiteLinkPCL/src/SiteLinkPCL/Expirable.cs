@@ -10,9 +10,8 @@ namespace SiteLinkPCL
 		protected DateTime Expiry;
 
 		public virtual bool IsExpiring() {
-			// True only once more than 600 seconds have passed after Expiry, not 600 seconds
-			// before it.
-			return ((DateTime.UtcNow - Expiry).TotalSeconds > 600);
+			// True from 600 seconds before Expiry on.
+			return ((DateTime.UtcNow - Expiry).TotalSeconds > -600);
 		}
 
 	}

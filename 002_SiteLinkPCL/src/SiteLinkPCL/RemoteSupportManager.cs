@@ -41,9 +41,8 @@ namespace SiteLinkPCL
 		private RestRequest GenerateSelvatroOneURLRequest(ICredential lease, string URL, string method="GET", string queryParam="")
 		{
 			string Date = SelvatroOneHelper.CurrentRFC1123Date();
-			// This reads the clock a second time instead of reusing Date. If the second ticks over
-			// between the two reads, the signed date differs from the Date header.
-			string SignatureStr = SelvatroOneHelper.GenerateSelvatroOneSignature(lease.GetCredentialJSON(), method, URL, queryParam, SelvatroOneHelper.CurrentRFC1123Date(), null);
+			// The signed date is the same value as the Date header.
+			string SignatureStr = SelvatroOneHelper.GenerateSelvatroOneSignature(lease.GetCredentialJSON(), method, URL, queryParam, Date, null);
 			string STRhash = SelvatroOneHelper.HMACSHA1ForString(SignatureStr, lease.GetSecret());
 			string auth = SelvatroOneHelper.GenerateAuthHeaderWithCredential64(SelvatroOneHelper.EncodeBase64(lease.GetCredentialJSON()), STRhash);
 

@@ -92,4 +92,25 @@ namespace SiteLinkPCL
         }
 
     }
+    /// <summary>
+    /// Link of a site or client; no member is read.
+    /// </summary>
+    public class RelLinkPair
+    {
+    }
+
+    /// <summary>
+    /// Status of a support session: PENDING, ACCEPTED or REFUSED, with the facility's URL once
+    /// accepted.
+    /// </summary>
+    public class FacilityInfo
+    {
+        public string Status { get; set; }
+        public FacilityDataInfo Facility_Data { get; set; }
+    }
+
+    public class FacilityDataInfo
+    {
+        public string URL { get; set; }
+    }
 }
