@@ -110,7 +110,7 @@ namespace RemoteSupport.Droid
 					if (error != null && !error.Errored) {
 						// The fallback id and name apply only when info is null, but error is then
 						// also null, so this branch never sees a null info.
-						result.Add(new SL2SiteInfo(SiteLinkPCL.DeskType.MAIN, info != null ? info.Account_id : "main_desk_no_uuid", info != null ? info.Name : "main_desk_no_acc_name"));
+						result.Add(new SL2SiteInfo(SiteLinkPCL.DeskType.MainDesk, info != null ? info.Account_id : "main_desk_no_uuid", info != null ? info.Name : "main_desk_no_acc_name"));
 					}
 					Intent i = new Intent();
 					i.SetAction(action);
@@ -335,9 +335,9 @@ namespace RemoteSupport.Droid
 					bool approve = intent.GetBooleanExtra(MainActivity.APPROVE_KEY, false);
 					SL2SiteInfo info = JsonConvert.DeserializeObject<SL2SiteInfo>(site);
 					RemoteSupportManager rManager = new RemoteSupportManager();
-					// Pair approval reuses ApproveUnpairRequest; only PairType.PAIR sets it apart
-					// from the unpairing branch.
-					PairRequestApproval approval = await rManager.ApproveUnpairRequest(PairType.PAIR, approve, info, uuid);
+					// Pair approval reuses ApproveUnpairRequest; only PairType.SL_Pairing sets it
+					// apart from the unpairing branch.
+					PairRequestApproval approval = await rManager.ApproveUnpairRequest(PairType.SL_Pairing, approve, info, uuid);
 
 					Intent i = new Intent();
 					i.SetAction(action);
@@ -355,7 +355,7 @@ namespace RemoteSupport.Droid
 					bool approve = intent.GetBooleanExtra(MainActivity.APPROVE_KEY, false);
 					SL2SiteInfo info = JsonConvert.DeserializeObject<SL2SiteInfo>(site);
 					RemoteSupportManager rManager = new RemoteSupportManager();
-					PairRequestApproval approval = await rManager.ApproveUnpairRequest(PairType.UNPAIR, approve, info, uuid);
+					PairRequestApproval approval = await rManager.ApproveUnpairRequest(PairType.SL_Unpairing, approve, info, uuid);
 
 					Intent i = new Intent();
 					i.SetAction(action);

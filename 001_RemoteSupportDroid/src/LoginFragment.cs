@@ -40,6 +40,8 @@ namespace RemoteSupport.Droid
 
 		public void UpdateDeskLabel(string deskNameStr)
 		{
+			DeskLabel.Text = deskNameStr;
+			DeskName = deskNameStr;
 		}
 
 		public override void OnSaveInstanceState (Bundle outState)
@@ -59,6 +61,12 @@ namespace RemoteSupport.Droid
 			OrgButton.SetImageResource (Resource.Drawable.material_manageorgs);
 			OrgButton.Click += delegate {
 				((MainActivity)Activity).LaunchOrgSelection();
+			};
+
+			DeskLabel = view.FindViewById<TextView> (Resource.Id.FragmentLogin_DeskLabel);
+			DeskButton = view.FindViewById<ImageButton> (Resource.Id.FragmentLogin_DeskButton);
+			DeskButton.Click += delegate {
+				((MainActivity)Activity).LaunchDeskSelection();
 			};
 
 			// Name comes from saved state first, then from the arguments, then from the client; a

@@ -81,6 +81,7 @@ namespace RemoteSupport.Droid
         public static string APPROVE_KEY = "APPROVE_KEY";
         public static string GX55_KEY = "GX55_KEY";
         public static string SUPPORTREQUESTUPDATE_KEY = "SUPPORTREQUESTUPDATE_KEY";
+        public static string INTENT_ACTION = "RemoteSupport.Droid.ActiveService";
 
 
         private static string TITLE_KEY = "TITLE_KEY";

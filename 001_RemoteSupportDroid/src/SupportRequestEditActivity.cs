@@ -61,16 +61,16 @@ namespace RemoteSupport.Droid
 			}
 			// A status matching none of the four leaves no button checked, and eStatus keeps that
 			// value until the user picks one.
-			if (eStatus == SupportRequestStatus.New)
+			if (eStatus == SupportRequestStatus.SL_REQ_OPEN)
 			{
 				radioGroup.Check(Resource.Id.edit_new);
-			} else if (eStatus == SupportRequestStatus.Open)
+			} else if (eStatus == SupportRequestStatus.SL_REQ_PROGRESSING)
 			{
 				radioGroup.Check(Resource.Id.edit_open);
-			} else if (eStatus == SupportRequestStatus.Resolved)
+			} else if (eStatus == SupportRequestStatus.SL_REQ_RESOLVED)
 			{
 				radioGroup.Check(Resource.Id.edit_resolved);
-			} else if (eStatus == SupportRequestStatus.Closed)
+			} else if (eStatus == SupportRequestStatus.SL_REQ_DECLINED)
 			{
 				radioGroup.Check(Resource.Id.edit_closed);
 			}
@@ -82,16 +82,16 @@ namespace RemoteSupport.Droid
 				switch(e.CheckedId)
 				{
 					case Resource.Id.edit_new:
-						eStatus = SupportRequestStatus.New;
+						eStatus = SupportRequestStatus.SL_REQ_OPEN;
 						break;
 				case Resource.Id.edit_open:
-						eStatus = SupportRequestStatus.Open;
+						eStatus = SupportRequestStatus.SL_REQ_PROGRESSING;
 						break;
 				case Resource.Id.edit_resolved:
-						eStatus = SupportRequestStatus.Resolved;
+						eStatus = SupportRequestStatus.SL_REQ_RESOLVED;
 						break;
 				case Resource.Id.edit_closed:
-						eStatus = SupportRequestStatus.Closed;
+						eStatus = SupportRequestStatus.SL_REQ_DECLINED;
 						break;
 				default:
 					break;

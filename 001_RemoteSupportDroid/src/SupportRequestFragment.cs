@@ -7,7 +7,7 @@ namespace RemoteSupport.Droid
 {
     /// <summary>
     /// List of support requests; the rows come from the activity's SupportRequests list, and the
-    /// columns come from the device column preferences.
+    /// columns come from the support column preferences.
     /// </summary>
     public class SupportRequestFragment : Android.Support.V4.App.ListFragment
     {
@@ -85,12 +85,12 @@ namespace RemoteSupport.Droid
             // The activity calls this handler when the requests change. Column preferences are
             // re-read at that point, because the organizer may have changed them.
             _activity.UpdateSupportRequestHandler(new MainActivity.SupportRequestsHandler(SupportRequestsUpdated));
-            ColumnPrefs = _activity.ColumnPrefsForDevice();
+            ColumnPrefs = _activity.ColumnPrefsForSupport();
         }
 
         private void SupportRequestsUpdated()
         {
-            ColumnPrefs = _activity.ColumnPrefsForDevice();
+            ColumnPrefs = _activity.ColumnPrefsForSupport();
             UpdateData();
         }
 

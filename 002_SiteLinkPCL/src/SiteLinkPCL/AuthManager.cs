@@ -38,7 +38,7 @@ namespace SiteLinkPCL
 		private static readonly object _lockObj = new object();
 		private static volatile AuthManager _instance;
 
-		static string ServerURL = Environment.GetEnvironmentVariable("SITELINK_SERVER") ?? "http://127.0.0.1:5080";
+		static string ServerURL { get { return Environment.GetEnvironmentVariable("SITELINK_SERVER") ?? "http://127.0.0.1:5080"; } }
 		static string ClientID = "remotesupport.android";
 		static string RedirectURL = "https://com.selvatro.remotesupport.android/callback";
 
