@@ -12,7 +12,7 @@ namespace RemoteSupport.Tests
     public sealed class AppSession : IDisposable
     {
         public readonly TestServer Server;
-        readonly string DataDir = Path.Combine(Path.GetTempPath(), "phone-" + Guid.NewGuid().ToString("N"));
+        public readonly string DataDir = Path.Combine(Path.GetTempPath(), "phone-" + Guid.NewGuid().ToString("N"));
         public string Screen;
         Phone Phone;
 
