@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using Xunit;
 
@@ -61,7 +62,7 @@ namespace RemoteSupport.Tests
         }
 
         [Fact]
-        public void RotateKeepsMainScreenListsBadgesAndOpenDetails()
+        public void RotateKeepsMainScreenListsBadgesOpenDetailsAndChosenRequest()
         {
             using (var app = AppSession.Start())
             {
@@ -80,6 +81,12 @@ namespace RemoteSupport.Tests
                 Assert.Contains("row 1: Client Name | Dozer D6", screen);
                 Assert.Contains("FragmentDeviceDetails_Remote", screen);
                 Assert.Contains("row 1: Dozer D6 | GX55 Dozer | green_circle", app.Do("back"));
+
+                screen = app.Do("tab 2", "row 0", "rotate");
+                Assert.Contains("CAT CS56B | " + DateTimeOffset.FromUnixTimeMilliseconds(1735808400000).ToLocalTime().DateTime.ToString("g") + " [x]", screen);
+                Assert.Contains("bottom_selection", screen);
+                Assert.Contains("tab 2 Pair [0]*", app.Do("tap support_details_config"));
+                Assert.Contains("row 3: Compactor CS56 | CAT CS56B | green_circle", app.Do("tab 0"));
             }
         }
 

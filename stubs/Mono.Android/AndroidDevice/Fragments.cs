@@ -1,11 +1,13 @@
 // The device stand-in (not Android): one fragment manager for both fragment kinds (support v4 and
-// Android.App) and child managers: add/replace/remove, back stack, lifecycle, save and restore.
+// Android.App) and child managers: add/replace/remove, back stack, lifecycle, save and restore
+// (with the checked row of each ListView in a fragment's view).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Android.App;
 using Android.OS;
 using Android.Views;
+using Android.Widget;
 
 namespace AndroidDevice
 {
@@ -95,6 +97,8 @@ namespace AndroidDevice
 						f.ViewCreated(c.View, c.Saved);
 					}
 					f.ActivityCreated(c.Saved);
+					if (c.View != null && c.Saved?.Get(Activity.ViewsKey) is Dictionary<int, int> lists)
+						foreach (var kv in lists) if (c.View.FindViewById(kv.Key) is ListView l) l.SetItemChecked(kv.Value, true);
 					c.Saved = null;
 					c.State = 2;
 					c.Child.Dispatch(2);
@@ -181,7 +185,8 @@ namespace AndroidDevice
 			}
 		}
 
-		/// <summary>Type, tag, container, arguments, the fragment's own saved state (with its child manager's), back stack.</summary>
+		/// <summary>Type, tag, container, arguments, the fragment's own saved state (with its child manager's and its
+		/// lists' checked rows), back stack.</summary>
 		public SavedFragments Save()
 		{
 			var s = new SavedFragments();
@@ -192,6 +197,9 @@ namespace AndroidDevice
 					b = new Bundle();
 					f.Save(b);
 					if (c.Child != null && c.Child.Active.Count > 0) b.Put(Activity.SupportFragmentsKey, c.Child.Save());
+					var lists = new Dictionary<int, int>();
+					if (c.View != null) View.Each(c.View, v => { if (v is ListView l && l.Id != View.NoId && l.CheckedItemPosition >= 0) lists[l.Id] = l.CheckedItemPosition; });
+					if (lists.Count > 0) b.Put(Activity.ViewsKey, lists);
 				}
 				s.Frags.Add(Tuple.Create(f.GetType(), c.Tag, c.ContainerId, f.Arguments, b, Added.Contains(f)));
 			}
