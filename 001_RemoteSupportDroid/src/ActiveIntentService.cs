@@ -12,6 +12,7 @@ using static SiteLinkPCL.SiteLinkClient;
 using static SiteLinkPCL.RemoteSupportManager;
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace RemoteSupport.Droid
 {
@@ -45,11 +46,16 @@ namespace RemoteSupport.Droid
 		,DOWNLOADPAIRREQUEST,DOWNLOADUNPAIRREQUEST,UNPAIRDEVICE,UPDATETAGS,REMOTECONNECT,REMOTECONFIG,
 		APPROVEPAIRING,APPROVEUNPAIRING,SUPPORTREQUESTUPDATE};
 
-		// async void: IntentService treats the work as finished at the first await, so the rest
-		// runs as a continuation the service does not wait for. Any exception from any branch,
-		// including a null or malformed JSON extra, is swallowed by the catch below, so the app
-		// gets no broadcast at all.
-		protected override async void OnHandleIntent(Intent intent)
+		// IntentService treats the work as finished when OnHandleIntent returns, so it waits for
+		// the whole request, network calls included, before the next intent is handled.
+		protected override void OnHandleIntent(Intent intent)
+		{
+			HandleIntent(intent).Wait();
+		}
+
+		// Any exception from any branch, including a null or malformed JSON extra, is answered by
+		// the catch below with the request's reply carrying ERROR_KEY and no result.
+		async Task HandleIntent(Intent intent)
 		{
 			// A missing extra makes GetStringExtra return null; a null action matches no branch
 			// and nothing is broadcast.
@@ -93,7 +99,7 @@ namespace RemoteSupport.Droid
 					SendBroadcast(i);
 				} else if (action== DOWNLOADSITES) {
 					string map = intent.GetStringExtra(MainActivity.ACCOUNT_KEY);
-					// Deserializing a null string throws, which the outer catch swallows; a JSON
+					// Deserializing a null string throws, which the outer catch answers; a JSON
 					// "null" gives a null info and skips team selection.
 					AccountInfo info = JsonConvert.DeserializeObject<AccountInfo>(map);
 
@@ -152,7 +158,7 @@ namespace RemoteSupport.Droid
 						mergers = pair.Values;
 						// Each client is merged into the shared SiteLinkClient dictionary before
 						// the broadcast, so a receiver looking up clients finds them already
-						// present. A null Values throws here and the broadcast is lost.
+						// present. A null Values throws here and the reply carries the error.
 						foreach (PairingValue value in mergers) {
 							SiteLinkClient.Instance().MergeClientDict(value.Client);
 						}
@@ -181,7 +187,7 @@ namespace RemoteSupport.Droid
                         foreach (SupportRequestValue value in mergers)
                         {
                             // Support requests carry their client under Pairing, so a value with a
-                            // null Pairing throws and nothing is broadcast.
+                            // null Pairing throws and the reply carries the error.
                             SiteLinkClient.Instance().MergeClientDict(value.Pairing.Client);
                         }
                     }
@@ -393,8 +399,14 @@ namespace RemoteSupport.Droid
 				}
 
 				action = null;
-			} catch (Exception) {
-
+			} catch (Exception e) {
+				string action = intent.GetStringExtra(MainActivity.INTENT_KEY);
+				Intent i = new Intent();
+				i.SetAction(action == AUTOAUTH ? SSOAUTH : action);
+				i.AddCategory(Intent.CategoryDefault);
+				i.SetPackage(PackageName);
+				i.PutExtra(MainActivity.ERROR_KEY, e.Message);
+				SendBroadcast(i);
             }
 		}
 	}

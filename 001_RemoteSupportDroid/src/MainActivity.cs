@@ -642,6 +642,7 @@ namespace RemoteSupport.Droid
 
         protected override void OnDestroy() {
             SiteLinkClient.Instance().ClearUpdateSiteHandlers();
+            this.UnregisterReceiver(DownloadReceiver);
             base.OnDestroy();
 
             if (this.IsFinishing) {

@@ -37,8 +37,10 @@ namespace RemoteSupport.Droid
                         PairReqAdapter.UpdateData();
                         BottomButtons.Visibility = Android.Views.ViewStates.Gone;
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        BottomButtons.Visibility = Android.Views.ViewStates.Gone;
+                        Toast.MakeText(Activity, "Cannot answer the request: " + e.Message, ToastLength.Short).Show();
                     }
                 }
             }

@@ -74,9 +74,10 @@ namespace RemoteSupport.Droid
         protected override void OnDestroy()
         {
             // The client is detached before stopping, so late callbacks cannot reach this
-            // destroyed activity.
+            // destroyed activity; the view's resources go with it.
             mWebView.SetWebViewClient(null);
             mWebView.StopLoading(); 
+            mWebView.Destroy();
             base.OnDestroy();
         }
 

@@ -34,6 +34,11 @@ namespace Android.Content
 			lock (Phone.Gate) Phone.Receivers.Add(Tuple.Create(receiver, filter, this));
 			return null;
 		}
+
+		public void UnregisterReceiver(BroadcastReceiver receiver)
+		{
+			lock (Phone.Gate) Phone.Receivers.RemoveAll(r => r.Item1 == receiver && r.Item3 == this);
+		}
 	}
 
 	public abstract class BroadcastReceiver : Java.Lang.Object

@@ -85,6 +85,7 @@ namespace Android.Webkit
 		public void SetWebViewClient(WebViewClient c) { client = c; }
 		public void LoadUrl(string url) { Load(url, null); }
 		public void StopLoading() { load++; }
+		public void Destroy() { load++; }
 		public void ClearCache(bool includeDiskFiles) { }
 		public void SetInitialScale(int scaleInPercent) { }
 

@@ -82,6 +82,22 @@ namespace RemoteSupport.Tests
         }
 
         [Fact]
+        public void RequestsWhoseMachineCameWithoutAClientStillList()
+        {
+            using (var app = AppSession.Start(d => {
+                ((JObject)d["teams"][0]["pairings"][1]).Remove("client");
+                ((JObject)d["teams"][0]["pairings"][2]).Remove("client");
+            }))
+            {
+                app.SignIn();
+                string s = app.Do("tab 1");
+                Assert.Contains("row 1: PROGRESSING | NORMAL | Please load the new design file | disconnected", s);
+                s = app.Do("tab 3");
+                Assert.Contains("row 0: " + DateTimeOffset.FromUnixTimeMilliseconds(1735894800000).ToLocalTime().DateTime.ToString("g"), s);
+            }
+        }
+
+        [Fact]
         public void PairRequestsApproveAddsTheDeviceRejectRemovesOnlyTheRequest()
         {
             using (var app = AppSession.Start(d => AddRequest(d, "pair_requests", r => {

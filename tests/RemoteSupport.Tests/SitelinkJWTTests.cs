@@ -15,6 +15,13 @@ namespace RemoteSupport.Tests
         }
 
         [Fact]
+        public void JWTWithoutExpiryIsKeptAndCountsAsExpiring()
+        {
+            var jwt = new SitelinkJWT("eyJhbGciOiJub25lIn0.eyJzdWIiOiJvd25lciJ9.sig");
+            Assert.True(jwt.IsExpiring());
+        }
+
+        [Fact]
         public void ExpiryIsReadFromTheBase64UrlPayload()
         {
             var jwt = new SitelinkOwnerJWT(new OwnerInfo { Owner_UUID = "o1", JWT = new System.Collections.Generic.List<string> { JWTExpiringIn(900) } });

@@ -149,11 +149,13 @@ namespace RemoteSupport
         {
             SupportRequest = supportRequest;
 
-            // Both Pairing and its Client are created together here; a Pairing present with a null
-            // Client is not patched.
+            // A placeholder Pairing or Client keeps SetupMetaData from dereferencing null.
             if (SupportRequest.Pairing == null)
             {
                 SupportRequest.Pairing = new PairingValue();
+            }
+            if (SupportRequest.Pairing.Client == null)
+            {
                 SupportRequest.Pairing.Client = new PairingClientDict();
             }
 
@@ -267,10 +269,13 @@ namespace RemoteSupport
         {
             UnpairRequest = unpairRequest;
 
-            // The client is created only when the whole Pair_Request is missing.
+            // A placeholder Pair_Request or Client keeps SetupMetaData from dereferencing null.
             if (UnpairRequest.Pair_Request == null)
             {
                 UnpairRequest.Pair_Request = new PairRequest();
+            }
+            if (UnpairRequest.Pair_Request.Client == null)
+            {
                 UnpairRequest.Pair_Request.Client = new PairingClientDict();
             }
 

@@ -360,6 +360,7 @@ namespace SiteLinkPCL
 
                 var cts = new CancellationTokenSource(new TimeSpan(0,0,10));
                 FacilityInfo results = await Client.ExecuteAsync<FacilityInfo>(request, cts.Token);
+                cts.Dispose();
 
                 // A null response throws here and ends polling with null through the catch.
                 if (results.Status.Equals("ACCEPTED"))
@@ -422,6 +423,7 @@ namespace SiteLinkPCL
 
                 var cts = new CancellationTokenSource(new TimeSpan(0,0,10));
                 FacilityInfo results = await Client.ExecuteAsync<FacilityInfo>(request, cts.Token);
+                cts.Dispose();
 
                 if (results.Status.Equals("ACCEPTED"))
                 {

@@ -35,7 +35,7 @@ namespace SiteLinkPCL
 				string expStr = SelvatroOneHelper.DecodeBase64 (exp64);
 
 				var result = JsonConvert.DeserializeObject<JWTExpInfo>(expStr);
-				if(result != null)
+				if(result != null && result.Exp != null)
 				{
 					DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 					// exp is whole seconds since the Unix epoch in UTC. Without it, Expiry stays

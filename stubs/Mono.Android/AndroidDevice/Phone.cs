@@ -58,7 +58,7 @@ namespace AndroidDevice
 		readonly string dataDir;
 		internal readonly object Gate = new object();
 		readonly Queue<Action> ui = new Queue<Action>(), work = new Queue<Action>();
-		int workBusy, operations, loading;
+		int workBusy, loading;
 		Thread uiThread;
 		internal readonly List<Activity> Stack = new List<Activity>();
 		internal readonly List<Dialog> Dialogs = new List<Dialog>();
@@ -163,10 +163,11 @@ namespace AndroidDevice
 			Note("crash: " + e.GetType().Name + ": " + One(e.Message) + (at != null ? " " + at : ""));
 		}
 
-		/// <summary>The service thread: intents and the continuations of their async work, in turn.</summary>
+		/// <summary>The service thread: intents in turn. As on Android, it has no SynchronizationContext, so
+		/// the continuations of async work run on the thread pool and only work done before
+		/// OnHandleIntent returns counts as the service's.</summary>
 		void WorkLoop()
 		{
-			SynchronizationContext.SetSynchronizationContext(new Counting(this));
 			while (true) {
 				Action a;
 				lock (Gate) {
@@ -182,18 +183,6 @@ namespace AndroidDevice
 			}
 		}
 
-		/// <summary>Counts the async void work started on the service thread and sends its continuations back there.</summary>
-		sealed class Counting : SynchronizationContext
-		{
-			readonly Phone p;
-			public Counting(Phone p) { this.p = p; }
-			public override void Post(SendOrPostCallback d, object state) { p.PostWork(() => d(state)); }
-			public override void Send(SendOrPostCallback d, object state) { d(state); }
-			public override SynchronizationContext CreateCopy() { return this; }
-			public override void OperationStarted() { lock (p.Gate) p.operations++; }
-			public override void OperationCompleted() { lock (p.Gate) { p.operations--; Monitor.PulseAll(p.Gate); } }
-		}
-
 		string Settle()
 		{
 			var end = DateTime.UtcNow.AddSeconds(30);
@@ -202,7 +191,7 @@ namespace AndroidDevice
 				lock (Gate) {
 					if (ui.Count > 0) {
 						a = ui.Dequeue();
-					} else if (Ended || work.Count == 0 && workBusy == 0 && operations == 0 && loading == 0) {
+					} else if (Ended || work.Count == 0 && workBusy == 0 && loading == 0) {
 						break;
 					} else {
 						var left = end - DateTime.UtcNow;
