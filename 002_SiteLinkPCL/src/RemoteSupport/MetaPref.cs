@@ -134,8 +134,7 @@ namespace RemoteSupport
         {
             PrefMapInfo mapInfo = new PrefMapInfo();
             int index;
-            // Assumes keys run 0..Count()-1; a map with gaps would write a column's own number for
-            // a missing key.
+            // Assumes keys run 0..Count()-1; a map with gaps would write 0 for a missing key.
             for (int i = 0; i < Count(); i++)
             {
                 this.GetColumnMetaIndex(i, out index);
@@ -152,16 +151,16 @@ namespace RemoteSupport
 
         public bool IsValidAgainst(MetaDataBase metaFields)
         {
-            int deviceCount = Count();
+            int mapCount = Count();
             int metaCount = metaFields.Count();
             // An empty map is never valid, so a zero-field list always falls back to DefaultMap,
             // which then leaves the map empty again.
-            if (deviceCount == 0 || (deviceCount != metaCount))
+            if (mapCount == 0 || (mapCount != metaCount))
             {
                 return false;
             }
 
-            for (int i = 0; i < deviceCount; i++)
+            for (int i = 0; i < mapCount; i++)
             {
                 int index;
                 // Only upper bounds are checked; negative or duplicate indices pass.
