@@ -79,11 +79,11 @@ namespace RemoteSupport.Droid
 					SendBroadcast(i);
 				} else if (action == AUTOAUTH) {
 					AuthManager auth = AuthManager.Instance();
-					string sessionId = intent.GetStringExtra(MainActivity.CODE_KEY);
+					string refreshToken = intent.GetStringExtra(MainActivity.CODE_KEY);
 
-                    // The session id travels in CODE_KEY, the same extra that carries the SSO
+                    // The refresh token travels in CODE_KEY, the same extra that carries the SSO
                     // code.
-                    AuthError error = await auth.RefreshSalesForceAndBackendToken(sessionId);
+                    AuthError error = await auth.RefreshSalesForceAndBackendToken(refreshToken);
 
 					Intent i = new Intent();
 					// The reply is sent as SSOAUTH, not AUTOAUTH, so the SSO receiver handles both
@@ -98,10 +98,10 @@ namespace RemoteSupport.Droid
 					}
 					SendBroadcast(i);
 				} else if (action== DOWNLOADSITES) {
-					string map = intent.GetStringExtra(MainActivity.ACCOUNT_KEY);
+					string accountJSON = intent.GetStringExtra(MainActivity.ACCOUNT_KEY);
 					// Deserializing a null string throws, which the outer catch answers; a JSON
 					// "null" gives a null info and skips team selection.
-					AccountInfo info = JsonConvert.DeserializeObject<AccountInfo>(map);
+					AccountInfo info = JsonConvert.DeserializeObject<AccountInfo>(accountJSON);
 
 					AuthError error = null;
 					if (info != null) {
@@ -124,12 +124,11 @@ namespace RemoteSupport.Droid
 					i.SetPackage(PackageName);
 					i.PutExtra(MainActivity.SITELIST_KEY, JsonConvert.SerializeObject(result));
 					SendBroadcast(i);
-					info = null;
 				} else if (action==DOWNLOADDESK) {
 					RemoteSupportManager rManager = new RemoteSupportManager();
 					string site = intent.GetStringExtra(MainActivity.SITECACHE_KEY);
 					SL2SiteInfo info = JsonConvert.DeserializeObject<SL2SiteInfo>(site);
-					DeskInfo desks = await rManager.GetDeskForSite(info);
+					DeskInfo desk = await rManager.GetDeskForSite(info);
 
 					Intent i = new Intent();
 					i.SetAction(action);
@@ -138,28 +137,26 @@ namespace RemoteSupport.Droid
 
 					// Both caches are sent only together; a null desk result gives a broadcast
 					// with neither extra.
-					if (desks != null) {
-						i.PutExtra(MainActivity.DESKCACHE_KEY, JsonConvert.SerializeObject(desks));
+					if (desk != null) {
+						i.PutExtra(MainActivity.DESKCACHE_KEY, JsonConvert.SerializeObject(desk));
 						i.PutExtra(MainActivity.SITECACHE_KEY, JsonConvert.SerializeObject(info));
 					}
 
 					SendBroadcast(i);
-					info = null;
 				} else if(action==DOWNLOADPAIRING) {
-					PairingInfo pair = null;
 					RemoteSupportManager rManager = new RemoteSupportManager();
 					string site = intent.GetStringExtra(MainActivity.SITECACHE_KEY);
 					SL2SiteInfo info = JsonConvert.DeserializeObject<SL2SiteInfo>(site);
-					pair = await rManager.GetPairingForSite(info);
+					PairingInfo pairingInfo = await rManager.GetPairingForSite(info);
 					// null, not empty, means the request failed; the receiver can tell that apart
 					// from an empty pairing list by PAIRINGS_KEY being absent.
-					IList<PairingValue> mergers = null;
-					if (pair != null) {
-						mergers = pair.Values;
+					IList<PairingValue> pairings = null;
+					if (pairingInfo != null) {
+						pairings = pairingInfo.Values;
 						// Each client is merged into the shared SiteLinkClient dictionary before
 						// the broadcast, so a receiver looking up clients finds them already
 						// present. A null Values throws here and the reply carries the error.
-						foreach (PairingValue value in mergers) {
+						foreach (PairingValue value in pairings) {
 							SiteLinkClient.Instance().MergeClientDict(value.Client);
 						}
 					}
@@ -168,8 +165,8 @@ namespace RemoteSupport.Droid
 					i.SetAction(action);
 					i.AddCategory(Intent.CategoryDefault);
 					i.SetPackage(PackageName);
-					if (mergers != null) {
-						i.PutExtra(MainActivity.PAIRINGS_KEY, JsonConvert.SerializeObject(mergers));
+					if (pairings != null) {
+						i.PutExtra(MainActivity.PAIRINGS_KEY, JsonConvert.SerializeObject(pairings));
 					}
 
 					SendBroadcast(i);
@@ -177,14 +174,13 @@ namespace RemoteSupport.Droid
 					RemoteSupportManager rManager = new RemoteSupportManager();
 					string site = intent.GetStringExtra(MainActivity.SITECACHE_KEY);
 					SL2SiteInfo info = JsonConvert.DeserializeObject<SL2SiteInfo>(site);
-					SupportRequestInfo support = null;
-					support = await rManager.GetSupportRequestForSite(info);
+					SupportRequestInfo supportRequestInfo = await rManager.GetSupportRequestForSite(info);
 
-					IList<SupportRequestValue> mergers = null;
-					if (support != null)
+					IList<SupportRequestValue> supportRequests = null;
+					if (supportRequestInfo != null)
 					{
-						mergers = support.Values;
-                        foreach (SupportRequestValue value in mergers)
+						supportRequests = supportRequestInfo.Values;
+                        foreach (SupportRequestValue value in supportRequests)
                         {
                             // Support requests carry their client under Pairing, so a value with a
                             // null Pairing throws and the reply carries the error.
@@ -196,9 +192,9 @@ namespace RemoteSupport.Droid
 					i.SetAction(action);
 					i.AddCategory(Intent.CategoryDefault);
 					i.SetPackage(PackageName);
-					if (mergers != null)
+					if (supportRequests != null)
 					{
-						i.PutExtra(MainActivity.SUPPORTREQUEST_KEY, JsonConvert.SerializeObject(mergers));
+						i.PutExtra(MainActivity.SUPPORTREQUEST_KEY, JsonConvert.SerializeObject(supportRequests));
 					}
 
 					SendBroadcast(i);
@@ -206,14 +202,13 @@ namespace RemoteSupport.Droid
 					RemoteSupportManager rManager = new RemoteSupportManager();
 					string site = intent.GetStringExtra(MainActivity.SITECACHE_KEY);
 					SL2SiteInfo info = JsonConvert.DeserializeObject<SL2SiteInfo>(site);
-					PairingRequestInfo support = null;
-					support = await rManager.GetPairRequestForSite(info);
+					PairingRequestInfo pairRequestInfo = await rManager.GetPairRequestForSite(info);
 
-					IList<PairRequest> mergers = null;
-					if (support != null)
+					IList<PairRequest> pairRequests = null;
+					if (pairRequestInfo != null)
 					{
-						mergers = support.Values;
-						foreach (PairRequest value in mergers)
+						pairRequests = pairRequestInfo.Values;
+						foreach (PairRequest value in pairRequests)
 						{
 							SiteLinkClient.Instance().MergeClientDict(value.Client);
 						}
@@ -223,9 +218,9 @@ namespace RemoteSupport.Droid
 					i.SetAction(action);
 					i.AddCategory(Intent.CategoryDefault);
 					i.SetPackage(PackageName);
-					if (mergers != null)
+					if (pairRequests != null)
 					{
-						i.PutExtra(MainActivity.PAIRREQUEST_KEY, JsonConvert.SerializeObject(mergers));
+						i.PutExtra(MainActivity.PAIRREQUEST_KEY, JsonConvert.SerializeObject(pairRequests));
 					}
 
 					SendBroadcast(i);
@@ -233,14 +228,13 @@ namespace RemoteSupport.Droid
 					RemoteSupportManager rManager = new RemoteSupportManager();
 					string site = intent.GetStringExtra(MainActivity.SITECACHE_KEY);
 					SL2SiteInfo info = JsonConvert.DeserializeObject<SL2SiteInfo>(site);
-					UnpairRequestInfo support = null;
-					support = await rManager.GetUnpairRequestForSite(info);
+					UnpairRequestInfo unpairRequestInfo = await rManager.GetUnpairRequestForSite(info);
 
-					IList<UnpairRequestValue> mergers = null;
-					if (support != null)
+					IList<UnpairRequestValue> unpairRequests = null;
+					if (unpairRequestInfo != null)
 					{
-						mergers = support.Values;
-						foreach (UnpairRequestValue value in mergers)
+						unpairRequests = unpairRequestInfo.Values;
+						foreach (UnpairRequestValue value in unpairRequests)
 						{
 							// Unpair requests reach the client through Pair_Request.
 							SiteLinkClient.Instance().MergeClientDict(value.Pair_Request.Client);
@@ -251,9 +245,9 @@ namespace RemoteSupport.Droid
 					i.SetAction(action);
 					i.AddCategory(Intent.CategoryDefault);
 					i.SetPackage(PackageName);
-					if (mergers != null)
+					if (unpairRequests != null)
 					{
-						i.PutExtra(MainActivity.UNPAIRREQUEST_KEY, JsonConvert.SerializeObject(mergers));
+						i.PutExtra(MainActivity.UNPAIRREQUEST_KEY, JsonConvert.SerializeObject(unpairRequests));
 					}
 
 					SendBroadcast(i);
@@ -395,10 +389,7 @@ namespace RemoteSupport.Droid
 					}
 
 					SendBroadcast(i);
-					uuid = null;
 				}
-
-				action = null;
 			} catch (Exception e) {
 				string action = intent.GetStringExtra(MainActivity.INTENT_KEY);
 				Intent i = new Intent();
