@@ -765,11 +765,11 @@ namespace RemoteSupport.Droid
             this.StartService(i);
         }
 
-        public void ApproveUnpairingRequest(string pairRequestUUID, bool approved) {
+        public void ApproveUnpairingRequest(string unpairRequestUUID, bool approved) {
             Intent i = new Intent(this, typeof(ActiveIntentService));
             i.PutExtra(INTENT_KEY, ActiveIntentService.APPROVEUNPAIRING);
             i.PutExtra(APPROVE_KEY, approved);
-            i.PutExtra(UUID_KEY, pairRequestUUID);
+            i.PutExtra(UUID_KEY, unpairRequestUUID);
             i.PutExtra(SITECACHE_KEY, JsonConvert.SerializeObject(SiteCache));
             this.StartService(i);
         }
@@ -781,7 +781,7 @@ namespace RemoteSupport.Droid
             Progress.SetMessage("Please wait...");
             Progress.SetCancelable(false);
             Progress.Show();
-            string pairingUUID = pairing.Client.Connections[0].UUID;
+            string connectionUUID = pairing.Client.Connections[0].UUID;
 
             string proxyFacility = "httpproxy";
             if (!pairing.Facilities.Contains(proxyFacility)) {
@@ -801,7 +801,7 @@ namespace RemoteSupport.Droid
 
             Intent i = new Intent(this, typeof(ActiveIntentService));
             i.PutExtra(INTENT_KEY, ActiveIntentService.REMOTECONFIG);
-            i.PutExtra(UUID_KEY, pairingUUID);
+            i.PutExtra(UUID_KEY, connectionUUID);
             i.PutExtra(SITECACHE_KEY, JsonConvert.SerializeObject(site));
             this.StartService(i);
         }
@@ -813,7 +813,7 @@ namespace RemoteSupport.Droid
             Progress.SetCancelable(false);
             Progress.Show();
 
-            string pairingUUID = pairing.Client.Connections[0].UUID;
+            string connectionUUID = pairing.Client.Connections[0].UUID;
 
             bool gx55 = false;
             // Look for GX55
@@ -847,7 +847,7 @@ namespace RemoteSupport.Droid
 
             Intent i = new Intent(this, typeof(ActiveIntentService));
             i.PutExtra(INTENT_KEY, ActiveIntentService.REMOTECONNECT);
-            i.PutExtra(UUID_KEY, pairingUUID);
+            i.PutExtra(UUID_KEY, connectionUUID);
             i.PutExtra(FACILITY_KEY, vncFacility);
             i.PutExtra(SITECACHE_KEY, JsonConvert.SerializeObject(site));
             i.PutExtra(GX55_KEY, gx55);
@@ -1030,9 +1030,9 @@ namespace RemoteSupport.Droid
 
             int[] resIds = { Resource.Mipmap.tab_one, Resource.Mipmap.tab_two, Resource.Mipmap.tab_three, Resource.Mipmap.tab_four, Resource.Mipmap.tab_five };
 
-            for (int xxx = 0; xxx < tabLayout.TabCount; xxx++) {
-                tabLayout.GetTabAt(xxx).SetIcon(resIds[xxx]);
-                tabLayout.GetTabAt(xxx).SetCustomView(Resource.Layout.CountLayout);
+            for (int i = 0; i < tabLayout.TabCount; i++) {
+                tabLayout.GetTabAt(i).SetIcon(resIds[i]);
+                tabLayout.GetTabAt(i).SetCustomView(Resource.Layout.CountLayout);
             }
 
             SetBadge(0, Pairings != null ? Pairings.Count : 0);

@@ -17,7 +17,7 @@ namespace RemoteSupport.Droid
 		}
 
 		public override int Count {
-			get { return 5; }
+			get { return Titles.Length; }
 		}
 
 		public override Fragment GetItem (int position)
