@@ -72,8 +72,8 @@ namespace RemoteSupport.Droid
     {
 		private RecyclerView recyclerView;
 		private ColumnPrefsAdapter adapter;
-		private int _currentContactPosition = -1;
-		private int _newContactPosition = -1;
+		private int _currentFieldPosition = -1;
+		private int _newFieldPosition = -1;
 
 		MetaPref ColumnPrefs;
 		MetaDataBaseInterJSON MetaFields;
@@ -159,24 +159,18 @@ namespace RemoteSupport.Droid
 		private void OnDragInsideRecyclerView(object sender, View.DragEventArgs e)
 		{
 			var evt = e.Event;
-			var contactView = (View)evt.LocalState;
-			var contactsRecyclerView = (RecyclerView)sender;
+			var fieldView = (View)evt.LocalState;
+			var fieldsRecyclerView = (RecyclerView)sender;
 
-			_currentContactPosition = contactsRecyclerView.GetChildAdapterPosition(contactView);
-
-			var currentContactPosition = -1;
-			if (_currentContactPosition != -1)
-			{
-				currentContactPosition = _currentContactPosition;
-			}
+			_currentFieldPosition = fieldsRecyclerView.GetChildAdapterPosition(fieldView);
 
 			switch (evt.Action)
 			{
 				case DragAction.Location:
 					// If no row is under the finger, the position is -1 and nothing moves.
-					var viewAtPosition = contactsRecyclerView.FindChildViewUnder(evt.GetX(), evt.GetY());
-					_newContactPosition = contactsRecyclerView.GetChildAdapterPosition(viewAtPosition);
-					if (_newContactPosition != -1)
+					var viewAtPosition = fieldsRecyclerView.FindChildViewUnder(evt.GetX(), evt.GetY());
+					_newFieldPosition = fieldsRecyclerView.GetChildAdapterPosition(viewAtPosition);
+					if (_newFieldPosition != -1)
 					{
 						var layoutManager = (LinearLayoutManager)this.recyclerView.GetLayoutManager();
 						var firstVisiblePosition = layoutManager.FindFirstCompletelyVisibleItemPosition();
@@ -184,20 +178,20 @@ namespace RemoteSupport.Droid
 						// Scroll one row when the finger reaches either edge, so a field can be
 						// dragged past the visible area. Example: first fully visible row 3,
 						// finger over row 3, so row 2 is scrolled to the top.
-						if (_newContactPosition >= lastVisiblePosition)
+						if (_newFieldPosition >= lastVisiblePosition)
 						{
 							layoutManager.ScrollToPositionWithOffset(firstVisiblePosition + 1, 0);
 						}
-						else if (_newContactPosition <= firstVisiblePosition)
+						else if (_newFieldPosition <= firstVisiblePosition)
 						{
 							layoutManager.ScrollToPositionWithOffset(firstVisiblePosition - 1, 0);
 						}
 
 						// Moving the item to the finger's row makes the dragged view's position
 						// follow the finger on the next event.
-						if (currentContactPosition != -1)
+						if (_currentFieldPosition != -1)
 						{
-							adapter.SwapItems(_currentContactPosition, _newContactPosition);
+							adapter.SwapItems(_currentFieldPosition, _newFieldPosition);
 						}
 					}
 
@@ -206,12 +200,12 @@ namespace RemoteSupport.Droid
 				case DragAction.Ended:
 					// Undo the hiding done in OnLongClick. A full rebind is needed because
 					// NotifyItemMoved does not rebind, and row colours depend on position.
-					contactView.Visibility = ViewStates.Visible;
+					fieldView.Visibility = ViewStates.Visible;
 					this.recyclerView.GetAdapter().NotifyDataSetChanged();
-					if (_newContactPosition != -1)
+					if (_newFieldPosition != -1)
 					{
-						this.recyclerView.ScrollToPosition(_newContactPosition);
-						_newContactPosition = -1;
+						this.recyclerView.ScrollToPosition(_newFieldPosition);
+						_newFieldPosition = -1;
 					}
 					else
 					{
@@ -278,8 +272,7 @@ namespace RemoteSupport.Droid
 				{
 					int metaDataIndex;
 					// A slot with no stored mapping falls back to field i.
-					bool ans = MetaPrefs.GetColumnMetaIndex(i, out metaDataIndex);
-					if (ans)
+					if (MetaPrefs.GetColumnMetaIndex(i, out metaDataIndex))
 					{
 						ManipulatedFields.Add(MetaFields.GetMeta(metaDataIndex));
 					} else
@@ -369,7 +362,7 @@ namespace RemoteSupport.Droid
 			View.DragShadowBuilder shadowBuilder = new CustomDragShadowBuilder(view, this);
 
 			// StartDragAndDrop exists from API 24; older versions need StartDrag.
-			if ((int)Build.VERSION.SdkInt >= 24)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.N)
 			{
 				view.StartDragAndDrop(data, shadowBuilder, view, 0);
 			}

@@ -56,7 +56,7 @@ namespace RemoteSupport.Droid
 			CookieManager cookieManager = CookieManager.Instance;
 			// Clear cookies so an earlier session is not reused. RemoveAllCookies exists from API
 			// 21; older versions use the synchronous call.
-			if ((int)Build.VERSION.SdkInt >= 21) {
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop) {
 				cookieManager.RemoveAllCookies(new CookiesCB());
             } else {
 				cookieManager.RemoveAllCookie();

@@ -116,7 +116,7 @@ namespace Android.Text
 
 namespace Android.OS
 {
-	public enum BuildVersionCodes { Lollipop = 21, P = 28 }
+	public enum BuildVersionCodes { Lollipop = 21, N = 24, P = 28 }
 
 	public static class Build
 	{
