@@ -90,13 +90,11 @@ namespace RemoteSupport.Droid
 
 		public static BaseFragment NewInstance(int i)
 		{
-			// The empty Arguments bundle is replaced right after; only the second one reaches the
-			// fragment.
-			var frag1 = new BaseFragment { Arguments = new Bundle () };
+			var frag = new BaseFragment ();
 			var args = new Bundle ();
 			args.PutInt (TabKey, i);
-			frag1.Arguments = args;
-			return frag1;
+			frag.Arguments = args;
+			return frag;
 		}
 
 

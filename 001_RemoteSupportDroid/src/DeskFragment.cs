@@ -26,23 +26,23 @@ namespace RemoteSupport.Droid
 		{
 			base.OnActivityCreated (savedInstanceState);
 
-			IList<string> deskarr = new List<string>();
+			IList<string> deskNames = new List<string>();
 			Bundle args = Arguments;
 			// Without arguments the list is empty and SiteList stays null, so taps report nothing.
 			if (args != null) {
 				string siteListJSON = args.GetString (MainActivity.JSON_KEY);
                 SiteList = JsonConvert.DeserializeObject<List<SL2SiteInfo>>(siteListJSON);
-				// deskarr keeps the order of SiteList, so list positions index straight into
+				// deskNames keeps the order of SiteList, so list positions index straight into
 				// SiteList.
 				foreach (SL2SiteInfo site in SiteList) {
-					deskarr.Add (site.SiteName);
+					deskNames.Add (site.SiteName);
 				}
 			}
 
 			ListView.ChoiceMode = ChoiceMode.Single;
 
 			ArrayAdapter<string> adapter = new ArrayAdapter<string> (Activity,
-				Android.Resource.Layout.SimpleListItemChecked, deskarr);
+				Android.Resource.Layout.SimpleListItemChecked, deskNames);
 			ListAdapter = adapter;
 		}
 
@@ -68,11 +68,11 @@ namespace RemoteSupport.Droid
 
 		public static DeskFragment NewInstance(string json)
 		{
-			var detailsFrag = new DeskFragment ();
-			Bundle args = new Bundle{ };
+			var deskFrag = new DeskFragment ();
+			Bundle args = new Bundle ();
 			args.PutString (MainActivity.JSON_KEY, json);
-			detailsFrag.Arguments = args;
-			return detailsFrag;
+			deskFrag.Arguments = args;
+			return deskFrag;
 		}
 
 

@@ -79,19 +79,13 @@ namespace RemoteSupport.Droid
 				// local time.
 				if (ActiveClient.Client.Last_Connection_Up_TS != 0) {
 					DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds (ActiveClient.Client.Last_Connection_Up_TS);
-					DateTime dt2 = dt.ToLocalTime ().DateTime;
-
-					string s = dt2.ToString ("g");
-					valueText = s;
+					valueText = dt.ToLocalTime ().DateTime.ToString ("g");
 				}
 				break;
 			case 4:
 				if (ActiveClient.Client.Last_Connection_Down_TS != 0) {
 					DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds (ActiveClient.Client.Last_Connection_Down_TS);
-					DateTime dt2 = dt.ToLocalTime ().DateTime;
-
-					string s = dt2.ToString ("g");
-					valueText = s;
+					valueText = dt.ToLocalTime ().DateTime.ToString ("g");
 				}
 				break;
 			default:

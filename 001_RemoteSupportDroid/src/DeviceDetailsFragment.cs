@@ -61,18 +61,18 @@ namespace RemoteSupport.Droid
 			LinearLayout unmapHolder = view.FindViewById<LinearLayout> (Resource.Id.unMappedContainer);
 			unmapHolder.Visibility = ViewStates.Gone;
 
-			ImageButton columnsButton = view.FindViewById<ImageButton> (Resource.Id.FragmentDeviceDetails_EditTags);
-			columnsButton.SetImageResource (Resource.Drawable.material_edittag);
-			columnsButton.Click += delegate {
+			ImageButton editTagsButton = view.FindViewById<ImageButton> (Resource.Id.FragmentDeviceDetails_EditTags);
+			editTagsButton.SetImageResource (Resource.Drawable.material_edittag);
+			editTagsButton.Click += delegate {
 				((MainActivity)Activity).LaunchTagEdit(Pairing);
 			};
 
-			ImageButton rebootButton = view.FindViewById<ImageButton> (Resource.Id.FragmentDeviceDetails_Reboot);
-			rebootButton.SetImageResource (Resource.Drawable.material_httpproxy);
-			Space rebootSpace = view.FindViewById<Space> (Resource.Id.FragmentDeviceDetails_RebootSpace);
+			ImageButton configButton = view.FindViewById<ImageButton> (Resource.Id.FragmentDeviceDetails_Reboot);
+			configButton.SetImageResource (Resource.Drawable.material_httpproxy);
+			Space configSpace = view.FindViewById<Space> (Resource.Id.FragmentDeviceDetails_RebootSpace);
 			// Hidden by default; only shown below when the device is connected and offers
 			// "httpproxy".
-			SetButtonVisible (rebootButton, rebootSpace, false);
+			SetButtonVisible (configButton, configSpace, false);
 
 			ImageButton remoteButton = view.FindViewById<ImageButton> (Resource.Id.FragmentDeviceDetails_Remote);
 			remoteButton.SetImageResource (Resource.Drawable.material_remote);
@@ -99,7 +99,7 @@ namespace RemoteSupport.Droid
 				dialog.Show ();
 			};
 
-			// show reboot and remote only if connected
+			// show config and remote only if connected
 			if (Pairing.Client.Connections!=null && Pairing.Client.Connections.Count>0 && Pairing.Client.Connected) {
 
 				SetButtonVisible (remoteButton, remoteSpace, true);
@@ -109,12 +109,12 @@ namespace RemoteSupport.Droid
 
 				if (Pairing.Facilities.Contains ("httpproxy")) {
 
-					SetButtonVisible (rebootButton, rebootSpace, true);
-					rebootButton.Click += delegate {
+					SetButtonVisible (configButton, configSpace, true);
+					configButton.Click += delegate {
 						((MainActivity)Activity).RemoteConfig(SiteCache, Pairing);
 					};
 				} else {
-					SetButtonVisible (rebootButton, rebootSpace, false);
+					SetButtonVisible (configButton, configSpace, false);
 				}
 			} else {
 				SetButtonVisible (remoteButton, remoteSpace, false);
@@ -145,10 +145,10 @@ namespace RemoteSupport.Droid
 
 		public static DeviceDetailsFragment NewInstance (PairingValue pairing, SL2SiteInfo siteCache)
 		{
-			var frag1 = new DeviceDetailsFragment ();
-			frag1.Pairing = pairing;
-			frag1.SiteCache = siteCache;
-			return frag1;
+			var frag = new DeviceDetailsFragment ();
+			frag.Pairing = pairing;
+			frag.SiteCache = siteCache;
+			return frag;
 		}
 
 	}

@@ -70,8 +70,7 @@ namespace RemoteSupport.Droid
 
 		public static DeviceFragment NewInstance ()
 		{
-			var frag1 = new DeviceFragment ();
-			return frag1;
+			return new DeviceFragment ();
 		}
 	}
 }

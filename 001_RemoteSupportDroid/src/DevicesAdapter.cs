@@ -52,10 +52,7 @@ namespace RemoteSupport.Droid
 			if (md.Data != null) {
 				if (md.IsDate) {
 					DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds (long.Parse (md.Data));
-					DateTime dt2 = dt.ToLocalTime ().DateTime;
-
-					string s = dt2.ToString ("g");
-					return s;
+					return dt.ToLocalTime ().DateTime.ToString ("g");
 				} else {
 					return md.Data;
 				}

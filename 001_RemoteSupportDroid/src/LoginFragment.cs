@@ -100,10 +100,7 @@ namespace RemoteSupport.Droid
 
 		public static LoginFragment NewInstance()
 		{
-			var frag1 = new LoginFragment { Arguments = new Bundle () };
-			var args = new Bundle ();
-			frag1.Arguments = args;
-			return frag1;
+			return new LoginFragment { Arguments = new Bundle () };
 		}
 	}
 }

@@ -25,13 +25,12 @@ namespace RemoteSupport.Droid
                 int index = ListView.CheckedItemPosition;
                 if (index >= 0)
                 {
-                    var tmpActivity = (MainActivity)Activity;
                     try
                     {
                         // The check is cleared first, so the position is not left pointing at a
                         // row that is about to be removed.
                         ListView.SetItemChecked(index, false);
-                        SiteLinkPCL.PairRequest pairRequest = tmpActivity.PairRequests[index];
+                        SiteLinkPCL.PairRequest pairRequest = ((MainActivity)Activity).PairRequests[index];
                         ((MainActivity)Activity).ApprovePairingRequest(pairRequest.UUID, approved);
                         ((MainActivity)Activity).PairRequests.RemoveAt(index);
                         PairReqAdapter.UpdateData();
@@ -65,9 +64,9 @@ namespace RemoteSupport.Droid
                 PairRequestMetaData dummyMeta = new PairRequestMetaData(new SiteLinkPCL.PairRequest(), ((MainActivity)Activity).DeskCache);
                 ((MainActivity)Activity).LaunchColumnsOrganizer(PairReqAdapter.ColumnPrefs, dummyMeta, MainActivity.PREFS_PAIR_RESULT_CODE);
             };
-            ImageButton reloadR = view.FindViewById<ImageButton>(Resource.Id.top_selection_4);
-            reloadR.SetImageResource(Resource.Drawable.reload);
-            reloadR.Click += delegate {
+            ImageButton reloadButton = view.FindViewById<ImageButton>(Resource.Id.top_selection_4);
+            reloadButton.SetImageResource(Resource.Drawable.reload);
+            reloadButton.Click += delegate {
                 // A reload can reorder or drop rows, so any old selection would point at the wrong
                 // request. The choice and the bar are cleared together.
                 ListView.ClearChoices();
@@ -123,8 +122,7 @@ namespace RemoteSupport.Droid
 
         public static PairRequestFragment NewInstance()
         {
-            var result = new PairRequestFragment();
-            return result;
+            return new PairRequestFragment();
         }
     }
 
@@ -141,7 +139,7 @@ namespace RemoteSupport.Droid
         public PairRequestsAdapter(MainActivity activity)
         {
             _activity = activity;
-            _activity.UpdatePairRequestHandler(new MainActivity.PairRequestsHandler(PairRequestsUpdated));
+            _activity.UpdatePairRequestHandler(PairRequestsUpdated);
             ColumnPrefs = _activity.ColumnPrefsForPair();
         }
 
@@ -169,8 +167,7 @@ namespace RemoteSupport.Droid
                 if (result.IsDate)
                 {
                     DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds(Int64.Parse(result.Data));
-                    String value = dt.ToLocalTime().DateTime.ToString("g");
-                    return value;
+                    return dt.ToLocalTime().DateTime.ToString("g");
                 }
                 else
                 {
@@ -213,7 +210,7 @@ namespace RemoteSupport.Droid
             if (holder == null)
             {
                 holder = new ViewHolder();
-                view = ((Android.App.Activity)this._activity).LayoutInflater.Inflate(Resource.Layout.row_startended_lastsession, parent, false);
+                view = this._activity.LayoutInflater.Inflate(Resource.Layout.row_startended_lastsession, parent, false);
                 holder.Left = view.FindViewById<TextView> (Resource.Id.row_connected_lastsupport_c01);
                 holder.Middle = view.FindViewById<TextView> (Resource.Id.row_connected_lastsupport_c02);
                 holder.Right = view.FindViewById<TextView> (Resource.Id.row_connected_lastsupport_c03);

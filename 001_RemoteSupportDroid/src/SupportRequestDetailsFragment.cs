@@ -15,7 +15,7 @@ namespace RemoteSupport.Droid
         public SupportRequestValue SupportRequest;
         public PairingValue Pairing;
         public SL2SiteInfo SiteCache;
-        private static String PAIRING_KEY = "PAIRING_KEY";
+        private static String SUPPORT_REQUEST_KEY = "PAIRING_KEY";
         private static String SITECACHE_KEY = "SITECACHE_KEY";
 
         public override void OnCreate(Android.OS.Bundle savedInstanceState)
@@ -23,9 +23,7 @@ namespace RemoteSupport.Droid
             base.OnCreate(savedInstanceState);
             if (savedInstanceState != null)
             {
-                // The key is called PAIRING_KEY, but the value stored under it is the serialized
-                // support request.
-                var value = savedInstanceState.GetString(PAIRING_KEY, null);
+                var value = savedInstanceState.GetString(SUPPORT_REQUEST_KEY, null);
                 if (value != null)
                 {
                     SupportRequest = Newtonsoft.Json.JsonConvert.DeserializeObject<SupportRequestValue>(value);
@@ -43,11 +41,11 @@ namespace RemoteSupport.Droid
             // This layout is shared with the pair screens. Here the bottom approve/reject bar is
             // hidden, and the three image buttons act as edit, config and connect.
             var view = inflater.Inflate(Resource.Layout.fragment_list3, container, false);
-            LinearLayout btns = view.FindViewById<LinearLayout>(Resource.Id.bottom_selection);
-            btns.Visibility = Android.Views.ViewStates.Gone;
-            ImageButton metaConfig = view.FindViewById<ImageButton>(Resource.Id.support_details_config);
-            metaConfig.SetImageResource(Resource.Drawable.settings);
-            metaConfig.Click += delegate {
+            LinearLayout bottomButtons = view.FindViewById<LinearLayout>(Resource.Id.bottom_selection);
+            bottomButtons.Visibility = Android.Views.ViewStates.Gone;
+            ImageButton editButton = view.FindViewById<ImageButton>(Resource.Id.support_details_config);
+            editButton.SetImageResource(Resource.Drawable.settings);
+            editButton.Click += delegate {
                 ((MainActivity)Activity).LaunchSupportRequestEdit(SupportRequest);
             };
             ImageButton replay = view.FindViewById<ImageButton>(Resource.Id.support_details_replay);
@@ -102,16 +100,16 @@ namespace RemoteSupport.Droid
             base.OnSaveInstanceState(outState);
             // Both values are saved as JSON, so the screen can be rebuilt in OnCreate after the
             // process is recreated.
-            outState.PutString(PAIRING_KEY, Newtonsoft.Json.JsonConvert.SerializeObject(SupportRequest));
+            outState.PutString(SUPPORT_REQUEST_KEY, Newtonsoft.Json.JsonConvert.SerializeObject(SupportRequest));
             outState.PutString(SITECACHE_KEY, Newtonsoft.Json.JsonConvert.SerializeObject(SiteCache));
         }
 
         public static SupportRequestDetailsFragment NewInstance(SupportRequestValue supportRequest,SL2SiteInfo siteCache)
         {
-            var result = new SupportRequestDetailsFragment();
-            result.SupportRequest = supportRequest;
-            result.SiteCache = siteCache;
-            return result;
+            var frag = new SupportRequestDetailsFragment();
+            frag.SupportRequest = supportRequest;
+            frag.SiteCache = siteCache;
+            return frag;
         }
     }
     /// <summary>
@@ -154,31 +152,31 @@ namespace RemoteSupport.Droid
         }
         public override Android.Views.View GetView(int position, Android.Views.View convertView, Android.Views.ViewGroup parent)
         {
-            var view = convertView ?? ((Android.App.Activity)this._activity).LayoutInflater.Inflate(Resource.Layout.row_connected_lastsession, parent, false);
-            var txt1 = view.FindViewById<TextView>(Resource.Id.row_connection_11);
-            var txt2 = view.FindViewById<TextView>(Resource.Id.row_connection_14);
+            var view = convertView ?? this._activity.LayoutInflater.Inflate(Resource.Layout.row_connected_lastsession, parent, false);
+            var primaryLabel = view.FindViewById<TextView>(Resource.Id.row_connection_11);
+            var secondaryLabel = view.FindViewById<TextView>(Resource.Id.row_connection_14);
 
             if (position < Titles.Length)
             {
-                txt1.Text = Titles[position];
+                primaryLabel.Text = Titles[position];
             }
-            String text2value = "";
+            String valueText = "";
             switch (position)
             {
                 case 0:
-                    text2value = SupportRequest.Pairing.Client.Connected ? "Yes" : "No";
+                    valueText = SupportRequest.Pairing.Client.Connected ? "Yes" : "No";
                     break;
                 case 1:
-                    text2value = SupportRequest.Status;
+                    valueText = SupportRequest.Status;
                     break;
                 case 2:
-                    text2value = SupportRequest.Priority;
+                    valueText = SupportRequest.Priority;
                     break;
                 case 3:
-                    if (SupportRequest.Pairing.Client.Client_Name != null) text2value = SupportRequest.Pairing.Client.Client_Name;
+                    if (SupportRequest.Pairing.Client.Client_Name != null) valueText = SupportRequest.Pairing.Client.Client_Name;
                     break;
                 case 4:
-                    if (SupportRequest.Pairing.Client.Machine_Name != null) text2value = SupportRequest.Pairing.Client.Machine_Name;
+                    if (SupportRequest.Pairing.Client.Machine_Name != null) valueText = SupportRequest.Pairing.Client.Machine_Name;
                     break;
                 case 5:
                     // A timestamp of 0 means it is unset and leaves the cell blank. Otherwise it
@@ -186,20 +184,18 @@ namespace RemoteSupport.Droid
                     if (SupportRequest.Pairing.Client.Last_Connection_Up_TS != 0)
                     {
                         DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds(SupportRequest.Pairing.Client.Last_Connection_Up_TS);
-                        DateTime localDateTime = dt.ToLocalTime().DateTime;
-                        text2value = localDateTime.ToString("g");
+                        valueText = dt.ToLocalTime().DateTime.ToString("g");
                     }
                     break;
                 case 6:
                     if (SupportRequest.Pairing.Client.Last_Connection_Down_TS != 0)
                     {
                         DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds(SupportRequest.Pairing.Client.Last_Connection_Down_TS);
-                        DateTime localDateTime = dt.ToLocalTime().DateTime;
-                        text2value = localDateTime.ToString("g");
+                        valueText = dt.ToLocalTime().DateTime.ToString("g");
                     }
                     break;
                 case 7:
-                    text2value = SupportRequest.Message;
+                    valueText = SupportRequest.Message;
                     break;
                 default:
                     {
@@ -208,26 +204,26 @@ namespace RemoteSupport.Droid
                         // blank.
                         if (position >= Titles.Length)
                         {
-                            String aField = DeskCache.Pairing_Tag_Metadata[position - Titles.Length].Key;
-                            String aDisplay = DeskCache.Pairing_Tag_Metadata[position - Titles.Length].Display;
-                            txt1.Text = aDisplay;
+                            String key = DeskCache.Pairing_Tag_Metadata[position - Titles.Length].Key;
+                            String display = DeskCache.Pairing_Tag_Metadata[position - Titles.Length].Display;
+                            primaryLabel.Text = display;
                             if (SupportRequest.Pairing.Tags != null)
                             {
-                                String aTag;
-                                if (SupportRequest.Pairing.Tags.TryGetValue(aField, out aTag))
+                                String tagValue;
+                                if (SupportRequest.Pairing.Tags.TryGetValue(key, out tagValue))
                                 {
-                                    text2value = aTag;
+                                    valueText = tagValue;
                                 }
                                 else
                                 {
-                                    text2value = "";
+                                    valueText = "";
                                 }
                             }
                         }
                         break;
                     }
             }
-            txt2.Text = text2value;
+            secondaryLabel.Text = valueText;
             return view;
         }
     }

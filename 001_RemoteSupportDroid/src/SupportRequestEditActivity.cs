@@ -42,8 +42,8 @@ namespace RemoteSupport.Droid
 
 			// The request is read from the intent on every create, which keeps its UUID available
 			// after recreation.
-			String supReq = Intent.GetStringExtra(MainActivity.SUPPORTREQUEST_KEY);
-			SupportRequestValue supportRequest = JsonConvert.DeserializeObject<SupportRequestValue>(supReq);
+			String supportRequestJSON = Intent.GetStringExtra(MainActivity.SUPPORTREQUEST_KEY);
+			SupportRequestValue supportRequest = JsonConvert.DeserializeObject<SupportRequestValue>(supportRequestJSON);
 			EditText messageEdit = FindViewById<EditText>(Resource.Id.edit_description);
 			messageEdit.ClearFocus();
 
@@ -98,8 +98,8 @@ namespace RemoteSupport.Droid
 				}
 			};
 
-			var apply_btn = FindViewById<Button>(Resource.Id.edit_apply);
-			apply_btn.Click += delegate
+			var applyButton = FindViewById<Button>(Resource.Id.edit_apply);
+			applyButton.Click += delegate
 			{
 				Intent intent = new Intent();
 				var message = messageEdit.Text;

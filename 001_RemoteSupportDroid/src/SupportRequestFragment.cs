@@ -34,9 +34,9 @@ namespace RemoteSupport.Droid
                 SupportRequestMetaData dummyMeta = new SupportRequestMetaData(new SupportRequestValue(), ((MainActivity)Activity).DeskCache);
                 ((MainActivity)Activity).LaunchColumnsOrganizer(SupReqAdapter.ColumnPrefs, dummyMeta, MainActivity.PREFS_SUPPORT_RESULT_CODE);
             };
-            ImageButton reloadR = view.FindViewById<ImageButton>(Resource.Id.top_selection_4);
-            reloadR.SetImageResource(Resource.Drawable.reload);
-            reloadR.Click += delegate {
+            ImageButton reloadButton = view.FindViewById<ImageButton>(Resource.Id.top_selection_4);
+            reloadButton.SetImageResource(Resource.Drawable.reload);
+            reloadButton.Click += delegate {
                 // The adapter rebuilds from the cached list before the refresh is asked for, so
                 // the rows stay as they were until the refresh handler fires.
                 SupReqAdapter.UpdateData();
@@ -64,8 +64,7 @@ namespace RemoteSupport.Droid
 
         public static SupportRequestFragment NewInstance()
         {
-            var result = new SupportRequestFragment();
-            return result;
+            return new SupportRequestFragment();
         }
     }
 
@@ -84,7 +83,7 @@ namespace RemoteSupport.Droid
             _activity = activity;
             // The activity calls this handler when the requests change. Column preferences are
             // re-read at that point, because the organizer may have changed them.
-            _activity.UpdateSupportRequestHandler(new MainActivity.SupportRequestsHandler(SupportRequestsUpdated));
+            _activity.UpdateSupportRequestHandler(SupportRequestsUpdated);
             ColumnPrefs = _activity.ColumnPrefsForSupport();
         }
 
@@ -112,8 +111,7 @@ namespace RemoteSupport.Droid
                 if (result.IsDate)
                 {
                     DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds(Int64.Parse(result.Data));
-                    String value = dt.ToLocalTime().DateTime.ToString("g");
-                    return value;
+                    return dt.ToLocalTime().DateTime.ToString("g");
                 }
                 else
                 {
@@ -149,24 +147,24 @@ namespace RemoteSupport.Droid
         {
             // The recycled row is reused without a holder, so each bind looks up the three text
             // views again.
-            var view = convertView ?? ((Android.App.Activity)_activity).LayoutInflater.Inflate(Resource.Layout.row_connected_lastsupport, parent, false);
-            var txt1 = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c01);
-            var txt2 = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c02);
-            var txt3 = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c03);
+            var view = convertView ?? _activity.LayoutInflater.Inflate(Resource.Layout.row_connected_lastsupport, parent, false);
+            var leftText = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c01);
+            var middleText = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c02);
+            var rightText = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c03);
 
             int index;
             ColumnPrefs.GetColumnMetaIndex(0, out index);
-            txt1.Text = MetaDataForRowAndField(position, index);
+            leftText.Text = MetaDataForRowAndField(position, index);
             ColumnPrefs.GetColumnMetaIndex(1, out index);
-            txt2.Text = MetaDataForRowAndField(position, index);
+            middleText.Text = MetaDataForRowAndField(position, index);
             ColumnPrefs.GetColumnMetaIndex(2, out index);
-            txt3.Text = MetaDataForRowAndField(position, index);
+            rightText.Text = MetaDataForRowAndField(position, index);
 
             var imageView = view.FindViewById<ImageView>(Resource.Id.row_connected_lastsupport_connected);
             // The cast assumes every row came from ConvertSupportRequestListToMetaList. Any other
             // MetaDataBase type makes it throw.
-            SupportRequestMetaData theMeta = (SupportRequestMetaData)MetaList[position];
-            if (theMeta.IsConnected())
+            SupportRequestMetaData requestMeta = (SupportRequestMetaData)MetaList[position];
+            if (requestMeta.IsConnected())
             {
                 imageView.SetImageResource(Resource.Drawable.remote_connected);
             }

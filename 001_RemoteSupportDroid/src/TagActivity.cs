@@ -43,23 +43,23 @@ namespace RemoteSupport.Droid
 			String pairingJSON = Intent.GetStringExtra(MainActivity.PAIRINGS_KEY);
 			String deskCacheJSON = Intent.GetStringExtra(MainActivity.DESKCACHE_KEY);
 
-			var TagFragmentTag = "TagFragmentTag";
+			var tagFragmentTag = "TagFragmentTag";
 			// After a configuration change the fragment manager restores the fragment itself, so
 			// look it up by tag instead of adding a second copy.
-			TagFragment TagFragment = (TagFragment)SupportFragmentManager.FindFragmentByTag(TagFragmentTag);
-			if (TagFragment == null)
+			TagFragment tagFragment = (TagFragment)SupportFragmentManager.FindFragmentByTag(tagFragmentTag);
+			if (tagFragment == null)
 			{
-				TagFragment = TagFragment.NewInstance(pairingJSON, deskCacheJSON);
-				TagFragment.DataPass += DidDataPass;
+				tagFragment = TagFragment.NewInstance(pairingJSON, deskCacheJSON);
+				tagFragment.DataPass += DidDataPass;
 				var fragmentTransaction = SupportFragmentManager.BeginTransaction();
-				fragmentTransaction.Add(Resource.Id.tagArea, TagFragment, TagFragmentTag);
+				fragmentTransaction.Add(Resource.Id.tagArea, tagFragment, tagFragmentTag);
 				fragmentTransaction.Commit();
 			}
 			else
 			{
 				// Event subscriptions are not restored with the fragment, so a restored instance
 				// must be wired to this new activity again.
-				TagFragment.DataPass += DidDataPass;
+				tagFragment.DataPass += DidDataPass;
 			}
 		}
 
@@ -117,9 +117,9 @@ namespace RemoteSupport.Droid
 		public override Android.Views.View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
 		{
 			View view = inflater.Inflate(Resource.Layout.tagfragment, container, false);
-			var Save_Button = view.FindViewById<Button>(Resource.Id.Save_Button);
-			Save_Button.Text = "Save";
-			Save_Button.Click += delegate
+			var saveButton = view.FindViewById<Button>(Resource.Id.Save_Button);
+			saveButton.Text = "Save";
+			saveButton.Click += delegate
 			{
 				// With no subscriber, Save does nothing.
 				if (DataPass != null)
@@ -170,8 +170,8 @@ namespace RemoteSupport.Droid
 		public override void OnSaveInstanceState(Bundle outState)
 		{
 			base.OnSaveInstanceState(outState);
-			var myAdapter = (TagAdapter)this.ListAdapter;
-			string tagJSON = JsonConvert.SerializeObject(myAdapter.Tags);
+			var adapter = (TagAdapter)this.ListAdapter;
+			string tagJSON = JsonConvert.SerializeObject(adapter.Tags);
 			outState.PutString(TAG_KEY, tagJSON);
 		}
 
@@ -280,8 +280,7 @@ namespace RemoteSupport.Droid
 				// the row's current position from the holder instead of capturing one.
 				holder.Edit.AfterTextChanged += (object sender, Android.Text.AfterTextChangedEventArgs e) =>
 				{
-						int aPosition = holder.PositionRef;
-						var key = KeyArray[aPosition];
+						var key = KeyArray[holder.PositionRef];
 						Tags[key] = e.Editable.ToString();
 
 				};

@@ -25,13 +25,12 @@ namespace RemoteSupport.Droid
                 int index = ListView.CheckedItemPosition;
                 if (index >= 0)
                 {
-                    var tmpActivity = (MainActivity)Activity;
                     try
                     {
                         // The check is cleared first, so the position is not left pointing at a
                         // row that is about to be removed.
                         ListView.SetItemChecked(index, false);
-                        SiteLinkPCL.UnpairRequestValue unpairRequest = tmpActivity.UnpairRequests[index];
+                        SiteLinkPCL.UnpairRequestValue unpairRequest = ((MainActivity)Activity).UnpairRequests[index];
                         ((MainActivity)Activity).ApproveUnpairingRequest(unpairRequest.UUID, approved);
                         ((MainActivity)Activity).UnpairRequests.RemoveAt(index);
                         UnpairReqAdapter.UpdateData();
@@ -67,9 +66,9 @@ namespace RemoteSupport.Droid
                 UnpairRequestMetaData dummyMeta = new UnpairRequestMetaData(new UnpairRequestValue(), ((MainActivity)Activity).DeskCache);
                 ((MainActivity)Activity).LaunchColumnsOrganizer(UnpairReqAdapter.ColumnPrefs, dummyMeta, MainActivity.PREFS_UNPAIR_RESULT_CODE);
             };
-            ImageButton reloadR = view.FindViewById<ImageButton>(Resource.Id.top_selection_4);
-            reloadR.SetImageResource(Resource.Drawable.reload);
-            reloadR.Click += delegate {
+            ImageButton reloadButton = view.FindViewById<ImageButton>(Resource.Id.top_selection_4);
+            reloadButton.SetImageResource(Resource.Drawable.reload);
+            reloadButton.Click += delegate {
                 // A reload can reorder or drop rows, so any old selection would point at the wrong
                 // request. The choice and the bar are cleared together.
                 ListView.ClearChoices();
@@ -125,8 +124,7 @@ namespace RemoteSupport.Droid
 
         public static UnpairRequestFragment NewInstance()
         {
-            var result = new UnpairRequestFragment();
-            return result;
+            return new UnpairRequestFragment();
         }
     }
 
@@ -143,7 +141,7 @@ namespace RemoteSupport.Droid
         public UnpairRequestsAdapter(MainActivity activity)
         {
             _activity = activity;
-            _activity.UpdateUnpairRequestHandler(new MainActivity.UnpairRequestsHandler(UnpairRequestsUpdated));
+            _activity.UpdateUnpairRequestHandler(UnpairRequestsUpdated);
             ColumnPrefs = _activity.ColumnPrefsForUnpair();
         }
 
@@ -171,8 +169,7 @@ namespace RemoteSupport.Droid
                 if (result.IsDate)
                 {
                     DateTimeOffset dt = DateTimeOffset.FromUnixTimeMilliseconds(Int64.Parse(result.Data));
-                    String value = dt.ToLocalTime().DateTime.ToString("g");
-                    return value;
+                    return dt.ToLocalTime().DateTime.ToString("g");
                 }
                 else
                 {
@@ -215,7 +212,7 @@ namespace RemoteSupport.Droid
             if (holder == null)
             {
                 holder = new ViewHolder();
-                view = ((Android.App.Activity)this._activity).LayoutInflater.Inflate(Resource.Layout.row_startended_lastsession, parent, false);
+                view = this._activity.LayoutInflater.Inflate(Resource.Layout.row_startended_lastsession, parent, false);
                 holder.Left = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c01);
                 holder.Middle = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c02);
                 holder.Right = view.FindViewById<TextView>(Resource.Id.row_connected_lastsupport_c03);
