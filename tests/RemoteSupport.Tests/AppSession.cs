@@ -42,7 +42,7 @@ namespace RemoteSupport.Tests
             return Screen;
         }
 
-        /// <summary>Sign in on the Setup tab and choose the first organisation, as job 3 does.</summary>
+        /// <summary>Sign in on the Setup tab and choose the first organisation.</summary>
         public string SignIn()
         {
             return Do("tab 4", "tap FragmentLogin_OrgButton", "row 0", "back");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RemoteSupport.Tests
 {
-    /// <summary>Jobs 5 to 8: the Devices list, a device's details, its tags and unpairing it.</summary>
+    /// <summary>The Devices list, a device's details, its tags and unpairing it.</summary>
     public class DeviceListTests
     {
         static JArray Pairings(AppSession app)

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace RemoteSupport.Tests
 {
-    /// <summary>Jobs 11 to 15: support requests (list, details, edit), pair and unpair requests.</summary>
+    /// <summary>Support requests (list, details, edit), pair and unpair requests.</summary>
     public class RequestListTests
     {
         static JArray Held(AppSession app, string list)

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace RemoteSupport.Tests
 {
-    /// <summary>Jobs 2, 3, 4 and 17: sign in, choose an organisation and a desk, sign in again by itself.</summary>
+    /// <summary>Sign in, choose an organisation and a desk, sign in again by itself.</summary>
     public class SignInTests
     {
         [Fact]
