@@ -109,7 +109,7 @@ namespace RemoteSupport.Droid
 						error = await AuthManager.Instance().SelectTeam(info.Account_id);
 					}
 
-					// The list is always sent, with zero or one entry: one MAIN site only when
+					// The list is always sent, with zero or one entry: one MainDesk site only when
 					// team selection succeeded, otherwise an empty JSON array.
 					IList<SL2SiteInfo> result = new List<SL2SiteInfo>();
 
